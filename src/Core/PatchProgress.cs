@@ -1,0 +1,11 @@
+using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text.Json;
+
+namespace AlleVan.WowLauncher.Core;
+
+/// <summary>
+/// The launcher download reports one file in total and no speed, with the manifest size as Total.
+/// </summary>
+public readonly record struct PatchProgress(
+    string Status, long Downloaded, long Total, int CompletedFiles, int TotalFiles, double BytesPerSecond);
