@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         _particleTimer.Start();
         EnsureParticles();
         BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(500)));
-        NewsList.ItemsSource = await NewsService.GetAsync();
+        NewsList.ItemsSource = await NewsService.GetAsync(CancellationToken.None);
         // A true result means the launcher is shutting down to replace itself, so the realm and
         // client checks are skipped.
         if (await CheckLauncherUpdateAsync()) return;
@@ -109,7 +109,7 @@ public partial class MainWindow : Window
     private async Task<bool> CheckLauncherUpdateAsync()
     {
         var updates = new LauncherUpdateService(_profile);
-        var release = await updates.GetRequiredUpdateAsync();
+        var release = await updates.GetRequiredUpdateAsync(CancellationToken.None);
         if (release is null) return false;
         SetBusy(true, true);
         try
@@ -117,7 +117,8 @@ public partial class MainWindow : Window
             StatusText.Text = $"Nueva versión {release.Version} disponible.";
             var downloaded = await updates.DownloadAsync(
                 release,
-                new Progress<PatchProgress>(UpdateProgressUi));
+                new Progress<PatchProgress>(UpdateProgressUi),
+                CancellationToken.None);
             StatusText.Text = "Reiniciando con la nueva versión...";
             LauncherUpdateService.ScheduleReplacement(downloaded);
             await Task.Delay(800);

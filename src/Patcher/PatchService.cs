@@ -182,6 +182,9 @@ public sealed class PatchService
                 }
 
                 await output.FlushAsync(token);
+                // The stream is closed here so the size check, hashing and move see the finished
+                // file. The later disposal does nothing further.
+                await output.DisposeAsync();
                 // Both size and hash must match before the destination is touched. On a mismatch
                 // the partial stays on disk and the exception fails the whole Task.WhenAll.
                 if (new FileInfo(partial).Length != file.Size || !await HashMatchesAsync(partial, file.Sha256, token))
