@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using AlleVan.WowLauncher.Core;
 
 namespace AlleVan.WowLauncher.Tests;
@@ -65,16 +64,15 @@ public class LauncherTests
         using var server = new LoopbackServer();
         var updates = new LauncherUpdateService(server.Profile(ProductProfile.Wotlk));
         var content = "new launcher"u8.ToArray();
-        server.Put("x.exe", content);
-        var hash = Convert.ToHexString(SHA256.HashData(content));
-        LauncherRelease Release(long size, string sha256) => new() { Version = "9.0", Url = "files/x.exe", Size = size, Sha256 = sha256 };
+        var served = server.Put("x.exe", content);
+        LauncherRelease Release(long size, string sha256) => new() { Version = "9.0", Url = served.Url, Size = size, Sha256 = sha256 };
         var pending = Environment.ProcessPath + ".update.exe";
         try
         {
-            Assert.Equal(pending, await updates.DownloadAsync(Release(content.Length, hash), new Progress<PatchProgress>(), CancellationToken.None));
+            Assert.Equal(pending, await updates.DownloadAsync(Release(served.Size, served.Sha256), new Progress<PatchProgress>(), CancellationToken.None));
             Assert.Equal(content, File.ReadAllBytes(pending));
 
-            foreach (var wrong in new[] { Release(content.Length + 1, hash), Release(content.Length, new string('0', 64)) })
+            foreach (var wrong in new[] { Release(served.Size + 1, served.Sha256), Release(served.Size, new string('0', 64)) })
             {
                 await Assert.ThrowsAsync<InvalidDataException>(() => updates.DownloadAsync(wrong, new Progress<PatchProgress>(), CancellationToken.None));
                 Assert.False(File.Exists(pending));

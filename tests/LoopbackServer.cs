@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using AlleVan.WowLauncher.Core;
 
 namespace AlleVan.WowLauncher.Tests;
@@ -39,17 +40,17 @@ public sealed class LoopbackServer : IDisposable
     public ManifestFile Put(string path, byte[] content)
     {
         var url = "files/" + path;
-        var file = Path.Combine(Root, url);
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllBytes(file, content);
+        PutBytes(url, content);
         return new ManifestFile { Path = path, Url = url, Size = content.Length, Sha256 = Convert.ToHexString(SHA256.HashData(content)) };
     }
 
-    public void PutText(string url, string text)
+    public void PutText(string url, string text) => PutBytes(url, Encoding.UTF8.GetBytes(text));
+
+    private void PutBytes(string url, byte[] content)
     {
         var file = Path.Combine(Root, url);
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        File.WriteAllText(file, text);
+        File.WriteAllBytes(file, content);
     }
 
     private async Task ServeAsync()
