@@ -51,11 +51,33 @@ public class LauncherTests
     public async Task LauncherUpdateFallsBackToTheFullManifest()
     {
         using var server = new LoopbackServer();
-        server.PutText("launcher/manifest.json", """{"version":"7","files":[],"launcher":{"version":"999.1","url":"dl/nested.exe"}}""");
+        // The manifest's own version is the client data's, dotted or not, and never a launcher release.
+        foreach (var version in new[] { "7", "999.5" })
+        {
+            server.PutText("launcher/manifest.json", $$$"""{"version":"{{{version}}}","files":[],"launcher":{"version":"999.1","url":"dl/nested.exe"}}""");
 
-        var release = await new LauncherUpdateService(server.Profile(ProductProfile.Wotlk)).GetRequiredUpdateAsync(CancellationToken.None);
+            var release = await new LauncherUpdateService(server.Profile(ProductProfile.Wotlk)).GetRequiredUpdateAsync(CancellationToken.None);
 
-        Assert.Equal("dl/nested.exe", release?.Url);
+            Assert.Equal("dl/nested.exe", release?.Url);
+        }
+    }
+
+    [Fact]
+    public async Task LauncherUpdateTriesTheFullManifestWhenTheFirstEndpointTimesOut()
+    {
+        using var server = new LoopbackServer();
+        server.PutText("launcher/manifest.json", """{"files":[],"launcher":{"version":"999.1","url":"dl/nested.exe"}}""");
+        // Takes connections and never answers, so the 12-second limit of the check runs out.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var profile = server.Profile(ProductProfile.Wotlk) with { LauncherManifestUrl = $"http://{silent.LocalEndpoint}/wotlk.json" };
+            var release = await new LauncherUpdateService(profile).GetRequiredUpdateAsync(CancellationToken.None);
+
+            Assert.Equal("dl/nested.exe", release?.Url);
+        }
+        finally { silent.Stop(); }
     }
 
     [Fact]

@@ -31,16 +31,18 @@ public sealed class LauncherUpdateService
                 var json = await _http.GetStringAsync(uri, timeout.Token);
                 var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
                 var release = JsonSerializer.Deserialize<LauncherRelease>(json, options);
-                // A document without a usable top-level version is read as a full manifest, and
-                // its nested launcher entry is used.
-                if (release is null || !Version.TryParse(release.Version, out _))
+                // A document without a usable top-level version and URL is read as a full manifest,
+                // whose own version is the client data's, and its nested launcher entry is used.
+                if (release is null || string.IsNullOrEmpty(release.Url) || !Version.TryParse(release.Version, out _))
                     release = JsonSerializer.Deserialize<UpdateManifest>(json, options)?.Launcher;
                 if (release is null || !Version.TryParse(release.Version, out var latest)) continue;
                 // Without an entry assembly version, 0.0 is assumed.
                 var current = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
                 return latest > current ? release : null;
             }
-            catch (Exception ex) when (ex is not OperationCanceledException)
+            // Only the caller's cancellation ends the loop; the 12-second limit moves on to the next
+            // endpoint.
+            catch (Exception ex) when (ex is not OperationCanceledException || !token.IsCancellationRequested)
             {
                 LauncherLog.Write($"Comprobacion del launcher ({endpoint})", ex);
             }
