@@ -277,7 +277,7 @@ public partial class MainWindow : Window
     }
     private void BrowseGameClick(object sender, RoutedEventArgs e)
         => BrowseForGame(GamePathBox, TargetProduct == GameProduct.Wotlk ? "Wow.exe" : "Wow-64.exe");
-    private static void BrowseForGame(System.Windows.Controls.TextBox target, string expectedFile)
+    private static void BrowseForGame(TextBox target, string expectedFile)
     {
         var dialog = new OpenFileDialog { Title = $"Selecciona {expectedFile}", Filter = "Ejecutable de World of Warcraft|Wow*.exe|Ejecutables|*.exe" };
         // The folder of the chosen executable is stored, not the file itself.
@@ -343,8 +343,8 @@ public partial class MainWindow : Window
             // other side.
             if (particle.X < -10) particle.X = ActualWidth + 5;
             if (particle.X > ActualWidth + 10) particle.X = -5;
-            System.Windows.Controls.Canvas.SetLeft(particle.Shape, particle.X);
-            System.Windows.Controls.Canvas.SetTop(particle.Shape, particle.Y);
+            Canvas.SetLeft(particle.Shape, particle.X);
+            Canvas.SetTop(particle.Shape, particle.Y);
         }
     }
 }
